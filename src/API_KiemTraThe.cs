@@ -31,4 +31,11 @@ namespace CongGDBHYT_V2
     {
         public List<LichSuKT2018> dsLichSuKT2018 { get; set; }
     }
+
+    /// <summary>
+    /// One entry of the card-check history; only its name is used so far.
+    /// </summary>
+    public class LichSuKT2018
+    {
+    }
 }

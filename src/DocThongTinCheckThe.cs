@@ -214,7 +214,7 @@ namespace CongGDBHYT_V2
         /// or not the page finished, so the caller proceeds either way. Script errors during
         /// navigation are swallowed and count as one attempt.
         /// </summary>
-        async Task ChoTrangLoadXong()
+        internal async Task ChoTrangLoadXong()
         {
             int dem = 0;
 
@@ -240,5 +240,25 @@ namespace CongGDBHYT_V2
                 dem++;
             }
         }
+    }
+
+    /// <summary>
+    /// The card and patient fields read from a portal page; Loi holds why they were not read.
+    /// </summary>
+    public class KetQuaDocLink
+    {
+        public bool ThanhCong { get; set; }
+        public string Loi { get; set; }
+        public string MaThe { get; set; }
+        public string HoTen { get; set; }
+        public string NgaySinh { get; set; }
+        public string NamSinh { get; set; }
+        public string GioiTinh { get; set; }
+        public string NgayVao { get; set; }
+        public string NgayRa { get; set; }
+        public string MaLienKet { get; set; }
+        public string TuNgayThe { get; set; }
+        public string DenNgayThe { get; set; }
+        public string NoiDangKyKCB { get; set; }
     }
 }

@@ -18,6 +18,84 @@ namespace CongGDBHYT_V2
 {
     public partial class Main : Form
     {
+        /// <summary>
+        /// The program's folder, which holds the account list, the unit info and Update.exe.
+        /// </summary>
+        string Folder_Path = Application.StartupPath;
+
+        string fileAcc => Path.Combine(Folder_Path, "DanhSachAcc.txt");
+
+        string fileDonVi => Path.Combine(Folder_Path, "ThongTinDonVi.txt");
+
+        /// <summary>
+        /// The saved account list and unit code are read back before the browser starts; the
+        /// licence is asked for last, for the unit code just read.
+        /// </summary>
+        private async void Main_Load(object sender, EventArgs e)
+        {
+            LoadDanhSachAcc();
+
+            if (File.Exists(fileDonVi))
+                txt_maCskcb.Text = File.ReadAllText(fileDonVi).Trim();
+
+            try
+            {
+                await webView21.EnsureCoreWebView2Async();
+            }
+            catch (Exception ex)
+            {
+                txt_code.Text = ex.ToString();
+            }
+
+            await LayLicense();
+        }
+
+        private Task ChoTrangLoadXong()
+        {
+            return new DocThongTinCheckThe(webView21).ChoTrangLoadXong();
+        }
+
+        /// <summary>
+        /// Overwrites the unit file with the unit code (txt_maCskcb).
+        /// </summary>
+        private void LuuThongTinDonVi()
+        {
+            try
+            {
+                File.WriteAllText(fileDonVi, txt_maCskcb.Text.Trim());
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "Lỗi E2362");
+            }
+        }
+
+        /// <summary>
+        /// Asks the licence server for this unit's expiry date. Anything but a date in a
+        /// successful answer means no licence was given.
+        /// </summary>
+        private async Task LayLicense()
+        {
+            try
+            {
+                using (HttpClient client = new HttpClient())
+                {
+                    HttpResponseMessage res = await client.GetAsync(
+                        "http://update-server.example/LICENSE/" + Uri.EscapeDataString(txt_maCskcb.Text.Trim()));
+
+                    string ngay = (await res.Content.ReadAsStringAsync()).Trim();
+
+                    if (res.IsSuccessStatusCode && DateTime.TryParse(ngay, out DateTime ngayHetHan))
+                        lbl_ngay_het_han.Text = "Ngày hết hạn: " + ngayHetHan.ToString("dd/MM/yyyy");
+                    else
+                        lbl_ngay_het_han.Text = "Chưa được cấp license (" + (int)res.StatusCode + ")";
+                }
+            }
+            catch (Exception ex)
+            {
+                lbl_ngay_het_han.Text = "Không kiểm tra được license: " + ex.Message;
+            }
+        }
 
         /// <summary>
         /// Writes one "name|id" line per row and overwrites fileAcc. An empty cell becomes an empty

@@ -430,4 +430,17 @@ namespace CongGDBHYT_V2
             return kq;
         }
     }
+
+    /// <summary>
+    /// The amounts summed from one claim's cost table.
+    /// </summary>
+    public class ThongTinTien
+    {
+        public decimal ThanhTienBV { get; set; }
+        public decimal ThanhTienBH { get; set; }
+        public decimal BHTT { get; set; }
+        public decimal NguonKhac { get; set; }
+        public decimal BNTra { get; set; }
+        public decimal BNCungChiTra { get; set; }
+    }
 }
