@@ -34,9 +34,7 @@ namespace CongGDBHYT_V2
         private async void Main_Load(object sender, EventArgs e)
         {
             LoadDanhSachAcc();
-
-            if (File.Exists(fileDonVi))
-                txt_maCskcb.Text = File.ReadAllText(fileDonVi).Trim();
+            LoadThongTinDonVi();
 
             try
             {
@@ -67,6 +65,19 @@ namespace CongGDBHYT_V2
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message, "Lỗi E2362");
+            }
+        }
+
+        private void LoadThongTinDonVi()
+        {
+            try
+            {
+                if (File.Exists(fileDonVi))
+                    txt_maCskcb.Text = File.ReadAllText(fileDonVi).Trim();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "Lỗi E2363");
             }
         }
 
