@@ -30,7 +30,10 @@ namespace Microsoft.Web.WebView2.Core
             // "MAP host 127.0.0.1:PORT" stays whole.
             string[] args = new[] { "--no-sandbox", "--disable-gpu", "--no-first-run",
                     "--disable-background-networking", "--disable-component-update", "--disable-sync" }
-                .Concat(Regex.Split(extra.Trim(), @"\s+(?=--)").Where(a => a.Length > 0))
+                .Concat(Regex.Split(extra.Trim(), @"\s+(?=--)").Where(a => a.Length > 0)
+                    // The launcher joins the arguments into one command line, so a value with
+                    // spaces is quoted.
+                    .Select(a => Regex.Replace(a, "^(--[^=]+=)(.* .*)$", "$1\"$2\"")))
                 .ToArray();
             IBrowser browser = await Puppeteer.LaunchAsync(new LaunchOptions
             {
