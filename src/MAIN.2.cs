@@ -96,7 +96,7 @@ namespace CongGDBHYT_V2
                             maLoai = "01"; // Khám Bệnh
                             if (SoNgayDieuTri != "0")
                             {
-                                richTextBox_Base64.Text += stt + "Số ngày điếu trị mã KCB 01 phải = 0";
+                                richTextBox_Base64.Text += (stt - 1) + "Số ngày điếu trị mã KCB 01 phải = 0";
                             }
                         }
                         else if (loaiKCB == "điều trị ngoại trú")
@@ -104,7 +104,7 @@ namespace CongGDBHYT_V2
                             maLoai = "02"; // Điều Trị Ngoại Trú
                             if (SoNgayDieuTri == "0")
                             {
-                                richTextBox_Base64.Text += stt + "Số ngày điếu trị mã KCB 02 phải > 0";
+                                richTextBox_Base64.Text += (stt - 1) + "Số ngày điếu trị mã KCB 02 phải > 0";
                             }
                         }
                         else if (loaiKCB == "điều trị nội trú")
@@ -112,7 +112,7 @@ namespace CongGDBHYT_V2
                             maLoai = "03"; // Điều Trị Nội Trú 
                             if (SoNgayDieuTri == "0")
                             {
-                                richTextBox_Base64.Text += stt + "Số ngày điếu trị mã KCB 03 phải > 0";
+                                richTextBox_Base64.Text += (stt - 1) + "Số ngày điếu trị mã KCB 03 phải > 0";
                             }
                         }
                         else if (loaiKCB.Contains("nội trú ban ngày"))
@@ -120,7 +120,7 @@ namespace CongGDBHYT_V2
                             maLoai = "04"; // Nội trú ban ngày
                             if (SoNgayDieuTri == "0")
                             {
-                                richTextBox_Base64.Text += stt + "Số ngày điếu trị mã KCB 04 phải > 0";
+                                richTextBox_Base64.Text += (stt - 1) + "Số ngày điếu trị mã KCB 04 phải > 0";
                             }
                         }
                         else if (loaiKCB.Contains("các bệnh mạn tính dài ngày có khám bệnh và lĩnh thuốc"))
@@ -128,7 +128,7 @@ namespace CongGDBHYT_V2
                             maLoai = "05"; // Điều Trị Ngoại Trú Mạn Tính
                             if (SoNgayDieuTri == "0")
                             {
-                                richTextBox_Base64.Text += stt + "Số ngày điếu trị mã KCB 05 phải > 0";
+                                richTextBox_Base64.Text += (stt - 1) + "Số ngày điếu trị mã KCB 05 phải > 0";
                             }
                         }
                         else if (loaiKCB.Contains("điều trị lưu tại") && loaiKCB.Contains("phòng khám đa khoa khu vực"))
@@ -136,7 +136,7 @@ namespace CongGDBHYT_V2
                             maLoai = "06"; // Lưu Tại Phòng Khám Đa Khoa Khu Vực
                             if (SoNgayDieuTri == "0")
                             {
-                                richTextBox_Base64.Text += stt + "Số ngày điếu trị mã KCB 06 phải > 0";
+                                richTextBox_Base64.Text += (stt - 1) + "Số ngày điếu trị mã KCB 06 phải > 0";
                             }
                         }
                         else if (loaiKCB.Contains("nhận thuốc theo hẹn"))
@@ -148,7 +148,7 @@ namespace CongGDBHYT_V2
                             maLoai = "08"; // Thực Hiện Kỹ Thuật Cao 
                             if (SoNgayDieuTri == "0")
                             {
-                                richTextBox_Base64.Text += stt + "Số ngày điếu trị mã KCB 08 phải > 0";
+                                richTextBox_Base64.Text += (stt - 1) + "Số ngày điếu trị mã KCB 08 phải > 0";
                             }
                         }
                         else if (loaiKCB.Contains("điều trị nội trú dưới"))
@@ -156,7 +156,7 @@ namespace CongGDBHYT_V2
                             maLoai = "09"; // Điều Trị Nội Trú Dưới 24 giờ
                             if (SoNgayDieuTri != "0")
                             {
-                                richTextBox_Base64.Text += stt + "Số ngày điếu trị mã KCB 09 phải = 0";
+                                richTextBox_Base64.Text += (stt - 1) + "Số ngày điếu trị mã KCB 09 phải = 0";
                             }
                         }
                         dataGridView_MS01.Rows[index].Cells["MA_LOAI_KCB_MS01"].Value = maLoai;

@@ -65,10 +65,9 @@ namespace CongGDBHYT_V2.Tests
             Assert.Equal("2", r2["GIOI_TINH_MS01"].Value);
             Assert.Equal("03", r2["MA_LOAI_KCB_MS01"].Value);
             Assert.Equal(0m, r2["T_TONGCHI_BV_MS01"].Value);
-            // The day-count warnings name the next STT, as the code counts.
-            string canhBao = Get<RichTextBox>(main, "richTextBox_Base64").Text;
-            Assert.Contains("2Số ngày điếu trị mã KCB 01 phải = 0", canhBao);
-            Assert.Contains("3Số ngày điếu trị mã KCB 03 phải > 0", canhBao);
+            // Each day-count warning names the STT of its row.
+            Assert.Equal("1Số ngày điếu trị mã KCB 01 phải = 0" + "2Số ngày điếu trị mã KCB 03 phải > 0",
+                Get<RichTextBox>(main, "richTextBox_Base64").Text);
             Assert.Equal(2, Get<TabControl>(main, "tabControl1").SelectedIndex);
 
             // Pressing again replaces the rows.
