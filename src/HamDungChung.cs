@@ -464,8 +464,8 @@ ORDER BY NEWID();";
         "ÝỲỴỶỸ"
          };
         /// <summary>
-        /// Filled on the first call and kept for the life of the process, so changes to the XML
-        /// file are seen only after a restart.
+        /// Filled on the first call that reads the file and kept for the life of the process, so
+        /// changes to the XML file are seen only after a restart.
         /// </summary>
         static Dictionary<string, string> _maBenhPL2Cache = null;
 
@@ -477,7 +477,7 @@ ORDER BY NEWID();";
                 if (_maBenhPL2Cache == null)
                 {
                     // Code lookups ignore case, so "a00" finds the entry stored as "A00".
-                    _maBenhPL2Cache = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                    Dictionary<string, string> cache = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                     XmlDocument doc = new XmlDocument();
                     // The file is opened relative to the current working directory, not the
                     // executable's folder.
@@ -496,10 +496,12 @@ ORDER BY NEWID();";
                                     else if (item.Name == "TenBenh") ten = item.InnerText.Trim();
                                 }
                                 if (!string.IsNullOrEmpty(ma))
-                                    _maBenhPL2Cache[ma] = ten;
+                                    cache[ma] = ten;
                             }
                         }
                     }
+                    // Kept only once the file has been read, so a failed load is tried again.
+                    _maBenhPL2Cache = cache;
                 }
 
                 string result;
@@ -532,11 +534,11 @@ ORDER BY NEWID();";
 
         public static string DinhDangNgayGio(string yyyymmddhhmm)
         {
-            // yyyymmddhhmm = "202510021315"
+            // yyyymmddhhmm = "202510021315"; seconds after the minutes ("20251002131500") are left out
             if (string.IsNullOrEmpty(yyyymmddhhmm) || yyyymmddhhmm.Length < 12)
                 return "";
 
-            return DateTime.ParseExact(yyyymmddhhmm, "yyyyMMddHHmm", null).ToString("dd/MM/yyyy HH:mm");
+            return DateTime.ParseExact(yyyymmddhhmm.Substring(0, 12), "yyyyMMddHHmm", null).ToString("dd/MM/yyyy HH:mm");
 
         }
 

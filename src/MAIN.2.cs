@@ -96,7 +96,7 @@ namespace CongGDBHYT_V2
                             maLoai = "01"; // Khám Bệnh
                             if (SoNgayDieuTri != "0")
                             {
-                                richTextBox_Base64.Text += (stt - 1) + "Số ngày điếu trị mã KCB 01 phải = 0";
+                                richTextBox_Base64.Text += (stt - 1) + "Số ngày điếu trị mã KCB 01 phải = 0" + Environment.NewLine;
                             }
                         }
                         else if (loaiKCB == "điều trị ngoại trú")
@@ -104,7 +104,7 @@ namespace CongGDBHYT_V2
                             maLoai = "02"; // Điều Trị Ngoại Trú
                             if (SoNgayDieuTri == "0")
                             {
-                                richTextBox_Base64.Text += (stt - 1) + "Số ngày điếu trị mã KCB 02 phải > 0";
+                                richTextBox_Base64.Text += (stt - 1) + "Số ngày điếu trị mã KCB 02 phải > 0" + Environment.NewLine;
                             }
                         }
                         else if (loaiKCB == "điều trị nội trú")
@@ -112,7 +112,7 @@ namespace CongGDBHYT_V2
                             maLoai = "03"; // Điều Trị Nội Trú 
                             if (SoNgayDieuTri == "0")
                             {
-                                richTextBox_Base64.Text += (stt - 1) + "Số ngày điếu trị mã KCB 03 phải > 0";
+                                richTextBox_Base64.Text += (stt - 1) + "Số ngày điếu trị mã KCB 03 phải > 0" + Environment.NewLine;
                             }
                         }
                         else if (loaiKCB.Contains("nội trú ban ngày"))
@@ -120,7 +120,7 @@ namespace CongGDBHYT_V2
                             maLoai = "04"; // Nội trú ban ngày
                             if (SoNgayDieuTri == "0")
                             {
-                                richTextBox_Base64.Text += (stt - 1) + "Số ngày điếu trị mã KCB 04 phải > 0";
+                                richTextBox_Base64.Text += (stt - 1) + "Số ngày điếu trị mã KCB 04 phải > 0" + Environment.NewLine;
                             }
                         }
                         else if (loaiKCB.Contains("các bệnh mạn tính dài ngày có khám bệnh và lĩnh thuốc"))
@@ -128,7 +128,7 @@ namespace CongGDBHYT_V2
                             maLoai = "05"; // Điều Trị Ngoại Trú Mạn Tính
                             if (SoNgayDieuTri == "0")
                             {
-                                richTextBox_Base64.Text += (stt - 1) + "Số ngày điếu trị mã KCB 05 phải > 0";
+                                richTextBox_Base64.Text += (stt - 1) + "Số ngày điếu trị mã KCB 05 phải > 0" + Environment.NewLine;
                             }
                         }
                         else if (loaiKCB.Contains("điều trị lưu tại") && loaiKCB.Contains("phòng khám đa khoa khu vực"))
@@ -136,7 +136,7 @@ namespace CongGDBHYT_V2
                             maLoai = "06"; // Lưu Tại Phòng Khám Đa Khoa Khu Vực
                             if (SoNgayDieuTri == "0")
                             {
-                                richTextBox_Base64.Text += (stt - 1) + "Số ngày điếu trị mã KCB 06 phải > 0";
+                                richTextBox_Base64.Text += (stt - 1) + "Số ngày điếu trị mã KCB 06 phải > 0" + Environment.NewLine;
                             }
                         }
                         else if (loaiKCB.Contains("nhận thuốc theo hẹn"))
@@ -148,7 +148,7 @@ namespace CongGDBHYT_V2
                             maLoai = "08"; // Thực Hiện Kỹ Thuật Cao 
                             if (SoNgayDieuTri == "0")
                             {
-                                richTextBox_Base64.Text += (stt - 1) + "Số ngày điếu trị mã KCB 08 phải > 0";
+                                richTextBox_Base64.Text += (stt - 1) + "Số ngày điếu trị mã KCB 08 phải > 0" + Environment.NewLine;
                             }
                         }
                         else if (loaiKCB.Contains("điều trị nội trú dưới"))
@@ -156,7 +156,7 @@ namespace CongGDBHYT_V2
                             maLoai = "09"; // Điều Trị Nội Trú Dưới 24 giờ
                             if (SoNgayDieuTri != "0")
                             {
-                                richTextBox_Base64.Text += (stt - 1) + "Số ngày điếu trị mã KCB 09 phải = 0";
+                                richTextBox_Base64.Text += (stt - 1) + "Số ngày điếu trị mã KCB 09 phải = 0" + Environment.NewLine;
                             }
                         }
                         dataGridView_MS01.Rows[index].Cells["MA_LOAI_KCB_MS01"].Value = maLoai;
@@ -205,7 +205,7 @@ namespace CongGDBHYT_V2
             {
                 dataGridView_MS01.Rows.Clear();
                 int stt = 1;
-                foreach (DataGridViewRow row in dataGridView_MS01.Rows)
+                foreach (DataGridViewRow row in dataGridView_XML_Da_De_Nghi.Rows)
                 {
                     if (row.IsNewRow) continue;
 
@@ -218,7 +218,7 @@ namespace CongGDBHYT_V2
                     if (DateTime.TryParse(ngaySinh, out DateTime ns))
                         dataGridView_MS01.Rows[index].Cells["NGAY_SINH_MS01"].Value = ns.ToString("yyyyMMddHHmm");
 
-                    string gt = row.Cells[6].Value?.ToString().ToLower();
+                    string gt = row.Cells[6].Value?.ToString().ToLower() ?? "";
                     dataGridView_MS01.Rows[index].Cells["GIOI_TINH_MS01"].Value = gt.Contains("nam") ? "1" : "2";
                     dataGridView_MS01.Rows[index].Cells["MA_THE_BHYT_MS01"].Value = row.Cells[2].Value?.ToString();
 
@@ -246,7 +246,7 @@ namespace CongGDBHYT_V2
                     }
                     dataGridView_MS01.Rows[index].Cells["SO_NGAY_DTRI_MS01"].Value = row.Cells[10].Value?.ToString();
 
-                    string loaiKCB = row.Cells[21].Value?.ToString().Trim().ToLower();
+                    string loaiKCB = row.Cells[21].Value?.ToString().Trim().ToLower() ?? "";
                     string maLoai = "01";
                     if (loaiKCB.Contains("khám bệnh"))
                     {
@@ -501,7 +501,7 @@ namespace CongGDBHYT_V2
 
                 if (thangNode != null)
                 {
-                    txt_ThangQT.Text = thangNode.InnerText.Trim();
+                    txt_ThangQT.Text = thangNode.InnerText.Trim().PadLeft(2, '0');
                 }
             }
             catch (Exception ex)

@@ -58,7 +58,7 @@ namespace CongGDBHYT_V2
 
                     // GIỚI TÍNH
                     {
-                        string gender = row.Cells[6].Value?.ToString().ToLower();
+                        string gender = row.Cells[6].Value?.ToString().ToLower() ?? "";
 
                         dataGridView_MS01.Rows[r].Cells["GIOI_TINH_MS01"].Value =
                             gender.Contains("nam") ? "1" : "2";
@@ -131,7 +131,7 @@ namespace CongGDBHYT_V2
 
                     // MÃ LOẠI KCB
                     {
-                        string loai = row.Cells[21].Value?.ToString().Trim().ToLower();
+                        string loai = row.Cells[21].Value?.ToString().Trim().ToLower() ?? "";
 
                         string maLoai = "00";
 
@@ -145,7 +145,7 @@ namespace CongGDBHYT_V2
                             // as zero, and values like "00" or " 0" count as non-zero.
                             if (soNgayDieuTri != "0")
                             {
-                                richTextBox_Base64.Text = (  richTextBox_Base64.Text +  (stt - 1).ToString() + "Số ngày điếu trị mã KCB 01 phải = 0"  );
+                                richTextBox_Base64.Text = (  richTextBox_Base64.Text +  (stt - 1).ToString() + "Số ngày điếu trị mã KCB 01 phải = 0" + Environment.NewLine  );
                             }
                         }
                         else if (loai == "điều trị ngoại trú")
@@ -153,7 +153,7 @@ namespace CongGDBHYT_V2
                             maLoai = "02";
                             if (soNgayDieuTri == "0")
                             {
-                                richTextBox_Base64.Text = (richTextBox_Base64.Text + (stt - 1).ToString() + "Số ngày điếu trị mã KCB 02 phải > 0" );
+                                richTextBox_Base64.Text = (richTextBox_Base64.Text + (stt - 1).ToString() + "Số ngày điếu trị mã KCB 02 phải > 0" + Environment.NewLine );
                             }
                         }
                         else if (loai == "điều trị nội trú")
@@ -161,7 +161,7 @@ namespace CongGDBHYT_V2
                             maLoai = "03";
                             if (soNgayDieuTri == "0")
                             {
-                                richTextBox_Base64.Text = (richTextBox_Base64.Text + (stt - 1).ToString() + "Số ngày điếu trị mã KCB 03 phải > 0");
+                                richTextBox_Base64.Text = (richTextBox_Base64.Text + (stt - 1).ToString() + "Số ngày điếu trị mã KCB 03 phải > 0" + Environment.NewLine);
                             }
                         }
                         else if (loai.Contains("nội trú ban ngày"))
@@ -169,7 +169,7 @@ namespace CongGDBHYT_V2
                             maLoai = "04";
                             if (soNgayDieuTri == "0")
                             {
-                                richTextBox_Base64.Text = (richTextBox_Base64.Text + (stt - 1).ToString() + "Số ngày điếu trị mã KCB 04 phải > 0");
+                                richTextBox_Base64.Text = (richTextBox_Base64.Text + (stt - 1).ToString() + "Số ngày điếu trị mã KCB 04 phải > 0" + Environment.NewLine);
                             }
                         }
                         else if (loai.Contains("các bệnh mạn tính dài ngày có khám bệnh và lĩnh thuốc"))
@@ -177,7 +177,7 @@ namespace CongGDBHYT_V2
                             maLoai = "05";
                             if (soNgayDieuTri == "0")
                             {
-                                richTextBox_Base64.Text = (richTextBox_Base64.Text + (stt - 1).ToString() + "Số ngày điếu trị mã KCB 05 phải > 0");
+                                richTextBox_Base64.Text = (richTextBox_Base64.Text + (stt - 1).ToString() + "Số ngày điếu trị mã KCB 05 phải > 0" + Environment.NewLine);
                             }
                         }
                         else if (loai.Contains("tyt"))
@@ -185,7 +185,7 @@ namespace CongGDBHYT_V2
                             maLoai = "06";
                             if (soNgayDieuTri == "0")
                             {
-                                richTextBox_Base64.Text = (richTextBox_Base64.Text + (stt - 1).ToString() + "Số ngày điếu trị mã KCB 06 phải > 0");
+                                richTextBox_Base64.Text = (richTextBox_Base64.Text + (stt - 1).ToString() + "Số ngày điếu trị mã KCB 06 phải > 0" + Environment.NewLine);
                             }
                         }
                         else if (loai.Contains("nhận thuốc theo hẹn"))
@@ -198,14 +198,14 @@ namespace CongGDBHYT_V2
                             maLoai = "08";
                             if (soNgayDieuTri == "0")
                             {
-                                richTextBox_Base64.Text = (richTextBox_Base64.Text + (stt - 1).ToString() + "Số ngày điếu trị mã KCB 08 phải > 0");
+                                richTextBox_Base64.Text = (richTextBox_Base64.Text + (stt - 1).ToString() + "Số ngày điếu trị mã KCB 08 phải > 0" + Environment.NewLine);
                             }
                         }
                         else if (loai.Contains("điều trị nội trú dưới")){
                             maLoai = "09";
                             if (soNgayDieuTri != "0")
                             {
-                                richTextBox_Base64.Text = (richTextBox_Base64.Text + (stt - 1).ToString() + "Số ngày điếu trị mã KCB 09 phải = 0");
+                                richTextBox_Base64.Text = (richTextBox_Base64.Text + (stt - 1).ToString() + "Số ngày điếu trị mã KCB 09 phải = 0" + Environment.NewLine);
                             }
                         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Text;
 using Xunit;
 
@@ -35,6 +36,7 @@ namespace CongGDBHYT_V2.Tests
         public void DatesAreFormattedAndShortInputGivesEmpty()
         {
             Assert.Equal("02/10/2025 13:15", HamDungChung.DinhDangNgayGio("202510021315"));
+            Assert.Equal("02/10/2025 13:15", HamDungChung.DinhDangNgayGio("20251002131500"));
             Assert.Equal("", HamDungChung.DinhDangNgayGio("20251002"));
             Assert.Equal("", HamDungChung.DinhDangNgayGio(null));
         }
@@ -66,6 +68,11 @@ namespace CongGDBHYT_V2.Tests
             string before = Directory.GetCurrentDirectory();
             try
             {
+                // As at a start: a folder without the file gives an error, and a later call
+                // reads the file once it is there.
+                typeof(HamDungChung).GetField("_maBenhPL2Cache", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+                Directory.SetCurrentDirectory(TestSupport.NewFolder());
+                Assert.StartsWith("Lỗi đọc XML: ", HamDungChung.GetMaBenhPL2("A00"));
                 // The program reads MaBenhPL2.xml from the folder it runs in, beside the exe.
                 Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
                 Assert.Equal("Bệnh tả", HamDungChung.GetMaBenhPL2("A00"));

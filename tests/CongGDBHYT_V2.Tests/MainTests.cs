@@ -43,11 +43,14 @@ namespace CongGDBHYT_V2.Tests
             DataGridView claims = Get<DataGridView>(main, "dataGridView_XML_Da_De_Nghi");
             AddClaim(claims, "Nguyễn Văn An", "Nam", "J18;I10", "1", "Khám bệnh", "1000", "200", "800,456");
             AddClaim(claims, "Trần Thị Bình", "Nữ", "I10", "0", "Điều trị nội trú", "abc", "", "");
+            // Neither gender nor visit type given: the unknown type's message is shown, then "10".
+            AddClaim(claims, "Lê Cường", null, "I10", "1", null, "1", "", "");
+            Timer dong = CloseMessageBoxes();
 
             Call(main, "btn_to_ms01_Click", null, EventArgs.Empty);
 
             DataGridView ms01 = Get<DataGridView>(main, "dataGridView_MS01");
-            Assert.Equal(2, ms01.Rows.Count);
+            Assert.Equal(3, ms01.Rows.Count);
             DataGridViewCellCollection r = ms01.Rows[0].Cells;
             Assert.Equal(1, r["STT_MS01"].Value);
             Assert.Equal("199003050000", r["NGAY_SINH_MS01"].Value);
@@ -65,14 +68,18 @@ namespace CongGDBHYT_V2.Tests
             Assert.Equal("2", r2["GIOI_TINH_MS01"].Value);
             Assert.Equal("03", r2["MA_LOAI_KCB_MS01"].Value);
             Assert.Equal(0m, r2["T_TONGCHI_BV_MS01"].Value);
-            // Each day-count warning names the STT of its row.
-            Assert.Equal("1Số ngày điếu trị mã KCB 01 phải = 0" + "2Số ngày điếu trị mã KCB 03 phải > 0",
-                Get<RichTextBox>(main, "richTextBox_Base64").Text);
+            Assert.Equal("2", ms01.Rows[2].Cells["GIOI_TINH_MS01"].Value);
+            Assert.Equal("10", ms01.Rows[2].Cells["MA_LOAI_KCB_MS01"].Value);
+            Assert.Equal(1, dong.Tag);
+            // Each day-count warning names the STT of its row, one warning a line.
+            Assert.Equal("1Số ngày điếu trị mã KCB 01 phải = 0\n" + "2Số ngày điếu trị mã KCB 03 phải > 0\n",
+                Get<RichTextBox>(main, "richTextBox_Base64").Text.Replace("\r", ""));
             Assert.Equal(2, Get<TabControl>(main, "tabControl1").SelectedIndex);
 
             // Pressing again replaces the rows.
             Call(main, "btn_to_ms01_Click", null, EventArgs.Empty);
-            Assert.Equal(2, ms01.Rows.Count);
+            dong.Stop();
+            Assert.Equal(3, ms01.Rows.Count);
         }
 
         static string Ms01Xml(Main main)

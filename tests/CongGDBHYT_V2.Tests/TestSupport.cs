@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -64,6 +65,22 @@ namespace CongGDBHYT_V2.Tests
             {
                 throw ex.InnerException;
             }
+        }
+
+        /// <summary>Closes each message box as it is shown; Tag counts them.</summary>
+        public static Timer CloseMessageBoxes()
+        {
+            Timer timer = new Timer { Interval = 100, Tag = 0 };
+            timer.Tick += (s, e) =>
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                {
+                    f.Close();
+                    timer.Tag = (int)timer.Tag + 1;
+                }
+            };
+            timer.Start();
+            return timer;
         }
 
         public static void Run(string program, string arguments)
