@@ -694,7 +694,7 @@ namespace CongGDBHYT_V2
                 {
                     using (var web = new System.Net.WebClient())
                     {
-                        web.DownloadFile(new Uri("http://update-server.example/UPDATE/Update.exe"), Folder_Path + @"\Update.exe");
+                        web.DownloadFile(new Uri("https://update-server.example/UPDATE/Update.exe"), Folder_Path + @"\Update.exe");
                     }
                 }
                 catch (Exception f)
