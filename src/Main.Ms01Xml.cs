@@ -444,10 +444,8 @@ namespace CongGDBHYT_V2
 
             try
             {
-                X509Certificate2 cert = null;
-
                 // Lấy chứng thư số từ USB/Token
-                cert = Chon_Chung_Thu_So();
+                X509Certificate2 cert = Chon_Chung_Thu_So();
                 if (cert == null)
                 {
                     MessageBox.Show("Chưa chọn chứng thư số!");
