@@ -593,7 +593,7 @@ ORDER BY NEWID();";
         {
             // "False" is returned both when the code is not found and when loading fails, so
             // callers compare with that string.
-            string Lay_CSKCB1 = "False";
+            string tenCskcb = "False";
             string localPath = "DM_CSKCB.xml";
             string url = "https://update-server.example/UPDATE/DM_CSKCB.xml";
 
@@ -617,7 +617,7 @@ ORDER BY NEWID();";
                     if (ma == Ma_cskcb)
                     {
                         // A matching entry without TEN_CSKCB also gives "False".
-                        Lay_CSKCB1 = node["TEN_CSKCB"]?.InnerText ?? "False";
+                        tenCskcb = node["TEN_CSKCB"]?.InnerText ?? "False";
                         break;
                     }
                 }
@@ -628,7 +628,7 @@ ORDER BY NEWID();";
             }
 
 
-            return Lay_CSKCB1;
+            return tenCskcb;
         }
 
 
